@@ -67,7 +67,7 @@ namespace GameLauncher
 
                 player_name = "Player";
                 server_password = "0";
-                SettingsBorderInPutFileGame.Text = AppDomain.CurrentDomain.BaseDirectory;
+                SettingsBorderInPutFileGame.Text = init.GameLink;
                 return;
             }
 
@@ -200,7 +200,7 @@ namespace GameLauncher
 
                         taskBarItemInfo.ProgressState = TaskbarItemProgressState.Indeterminate;
                         p_download_status.Text = "Распаковка файлов...";
-                        ZipFile.ExtractToDirectory(AppDomain.CurrentDomain.BaseDirectory + "/game.zip", appPath);
+                        ZipFile.ExtractToDirectory(appPath + ".zip", appPath);
 
                         var toastContent3 = new ToastContentBuilder();
                         toastContent3.AddText("Игровые файлы загружены");
@@ -212,7 +212,7 @@ namespace GameLauncher
                         taskBarItemInfo.ProgressState = TaskbarItemProgressState.None;
                         ButtonPlay.Background = new SolidColorBrush(Colors.LimeGreen);
                         ButtonPlayText.Text = "ИГРАТЬ";
-                        File.Delete(AppDomain.CurrentDomain.BaseDirectory + "/game.zip");
+                        File.Delete(appPath + ".zip");
                     }
                     catch (HttpRequestException errore)
                     {
@@ -430,6 +430,7 @@ namespace GameLauncher
             i.GameLink = AppDomain.CurrentDomain.BaseDirectory + "\\game";
 
             MyTextBox.Text = player_name;
+            SettingsBorderInPutFileGame.Text = i.GameLink;
 
             dataJson = JsonConvert.SerializeObject(i);
             File.WriteAllText(AppDomain.CurrentDomain.BaseDirectory + "\\settings.json", dataJson);
@@ -439,7 +440,13 @@ namespace GameLauncher
 
         private void SettingsBorderInPutFileGame_TextChanged(object sender, TextChangedEventArgs e)
         {
+            string dataJson = File.ReadAllText(AppDomain.CurrentDomain.BaseDirectory + "\\settings.json");
+            var i = JsonConvert.DeserializeObject<AppInformation>(File.ReadAllText(AppDomain.CurrentDomain.BaseDirectory + "\\settings.json"));
+            i.GameLink = SettingsBorderInPutFileGame.Text;
 
+            dataJson = JsonConvert.SerializeObject(i);
+            File.WriteAllText(AppDomain.CurrentDomain.BaseDirectory + "\\settings.json", dataJson);
+            appPath = SettingsBorderInPutFileGame.Text;
         }
     }
 
