@@ -33,14 +33,22 @@ namespace GameLauncher
         {
             SampQuery Query = new SampQuery(server_ip, 7777);
 
-            SampServerInfoData InfoData = Query.GetServerInfo();
+            SampServerInfoData InfoData = new SampServerInfoData();
+            try
+            {
+                InfoData = Query.GetServerInfo();
+            }
+            catch (SocketException errore)
+            {
+                Console.WriteLine(errore.Message);
+            }
 
             InitializeComponent();
 
             System.Timers.Timer aTimer = new System.Timers.Timer(1000);
 
             aTimer.Elapsed += OnTimedEvent;
-            aTimer.AutoReset = false;
+            aTimer.AutoReset = true;
             aTimer.Enabled = true;
             PlayersCountText.Text = "СЕЙЧАС В ИГРЕ: " + InfoData.Players;
 
@@ -145,7 +153,15 @@ namespace GameLauncher
 
                 SampQuery Query = new SampQuery(server_ip, 7777);
 
-                SampServerInfoData InfoData = Query.GetServerInfo();
+                SampServerInfoData InfoData = new SampServerInfoData();
+                try
+                {
+                    InfoData = Query.GetServerInfo();
+                }
+                catch (SocketException errore)
+                {
+                    Console.WriteLine(errore.Message);
+                }
 
                 if (InfoData.Password.ToString().Length == 1)
                 {
@@ -217,10 +233,20 @@ namespace GameLauncher
                     catch (HttpRequestException errore)
                     {
                         Console.WriteLine(errore.Message);
+                        progress_download.Opacity = p_download_status.Opacity = p_download_status_internet.Opacity = p_download_status_mb1.Opacity = p_download_status_mb2.Opacity = 0.0;
+                        taskBarItemInfo.ProgressState = TaskbarItemProgressState.Error;
+                        var toastContent4 = new ToastContentBuilder();
+                        toastContent4.AddText("Не удалось установить игру: " + errore.Message);
+                        toastContent4.Show();
                     }
                     catch (Exception errore)
                     {
                         Console.WriteLine(errore.Message);
+                        progress_download.Opacity = p_download_status.Opacity = p_download_status_internet.Opacity = p_download_status_mb1.Opacity = p_download_status_mb2.Opacity = 0.0;
+                        taskBarItemInfo.ProgressState = TaskbarItemProgressState.Error;
+                        var toastContent4 = new ToastContentBuilder();
+                        toastContent4.AddText("Не удалось установить игру: " + errore.Message);
+                        toastContent4.Show();
                     }
                 }
                 _cts = null;
@@ -244,7 +270,7 @@ namespace GameLauncher
                     using (FileStream fileStream = new FileStream(destinationPath + ".zip", FileMode.Create, FileAccess.Write, FileShare.None, 8192, true))
                     {
                         long? fileSize = await GetFileSizeAsync(fileUrl);
-                        long contentLength = currentPosition + fileSize.Value;
+                        long contentLength = currentPosition + fileSize.GetValueOrDefault();
 
                         int progress = -1;
                         byte[] buffer = new byte[8192];
@@ -262,7 +288,7 @@ namespace GameLauncher
                             currentPosition += bytesReceived;
 
                             int previousProgress = progress;
-                            progress = (int)((currentPosition * 100) / contentLength);
+                            progress = contentLength > 0 ? (int)((currentPosition * 100) / contentLength) : 0;
                             string status_content = "Загрузка файлов... (" + progress + "%)";
                             string mb1_content =  (currentPosition / 1024 / 1024) + " МБ";
                             string mb2_content = (contentLength / 1024.0 / 1024 / 1024).ToString("0.0") + " ГБ";
@@ -308,10 +334,12 @@ namespace GameLauncher
             catch (HttpRequestException httpRequestException)
             {
                 Console.WriteLine("Request error: " + httpRequestException.Message);
+                throw;
             }
             catch (Exception e)
             {
                 Console.WriteLine("An error occurred: " + e.Message);
+                throw;
             }
         }
 
