@@ -31,7 +31,7 @@ namespace GameLauncher
 
         public MainWindow()
         {
-            SampQuery Query = new SampQuery(server_ip, 7777);
+            SampQuery Query = new SampQuery(server_ip, server_port);
 
             SampServerInfoData InfoData = new SampServerInfoData();
             try
@@ -94,7 +94,7 @@ namespace GameLauncher
 
         private void OnTimedEvent(Object source, ElapsedEventArgs e)
         {
-            SampQuery Query = new SampQuery(server_ip, 7777);
+            SampQuery Query = new SampQuery(server_ip, server_port);
 
             SampServerInfoData InfoData = Query.GetServerInfo();
             Dispatcher.Invoke(() => PlayersCountText.Text = "СЕЙЧАС В ИГРЕ: " + InfoData.Players);
@@ -151,7 +151,7 @@ namespace GameLauncher
 
 
 
-                SampQuery Query = new SampQuery(server_ip, 7777);
+                SampQuery Query = new SampQuery(server_ip, server_port);
 
                 SampServerInfoData InfoData = new SampServerInfoData();
                 try

@@ -9,9 +9,9 @@ namespace SampQueryApi
     public class SampQuery
     {
         private readonly IPAddress address;
-        private readonly ushort port;
+        private readonly int port;
 
-        public SampQuery(string ip, ushort port)
+        public SampQuery(string ip, int port)
         {
             address = IPAddress.Parse(ip);
             this.port = port;
