@@ -165,11 +165,10 @@ namespace GameLauncher
 
                 if (InfoData.Password.ToString().Length == 1)
                 {
-                    string dataJson = File.ReadAllText(AppDomain.CurrentDomain.BaseDirectory + "\\settings.json");
                     var i = JsonConvert.DeserializeObject<AppInformation>(File.ReadAllText(AppDomain.CurrentDomain.BaseDirectory + "\\settings.json"));
                     i.ServerPassword = server_password = "0";
 
-                    dataJson = JsonConvert.SerializeObject(i);
+                    string dataJson = JsonConvert.SerializeObject(i);
                     File.WriteAllText(AppDomain.CurrentDomain.BaseDirectory + "\\settings.json", dataJson);
                 }
 
@@ -275,9 +274,8 @@ namespace GameLauncher
                         int progress = -1;
                         byte[] buffer = new byte[8192];
                         long internet_state = 0;
-                        FileInfo fileInfo = new FileInfo(destinationPath + ".zip");
                         int bytesReceived;
-                        while ((bytesReceived = await downloadStream.ReadAsync(buffer, 0, 8192, token).ConfigureAwait(false)) > 0)
+                        while ((bytesReceived = await downloadStream.ReadAsync(buffer, 0, buffer.Length, token).ConfigureAwait(false)) > 0)
                         {
                             await fileStream.WriteAsync(buffer, 0, bytesReceived, token).ConfigureAwait(false);
                             double elapsedTime = (DateTime.Now - startTime).TotalSeconds;
@@ -396,11 +394,10 @@ namespace GameLauncher
 
         private void MyTextBox_TextChanged(object sender, TextChangedEventArgs e)
         {
-            string dataJson = File.ReadAllText(AppDomain.CurrentDomain.BaseDirectory + "\\settings.json");
             var i = JsonConvert.DeserializeObject<AppInformation>(File.ReadAllText(AppDomain.CurrentDomain.BaseDirectory + "\\settings.json"));
             i.UserName = MyTextBox.Text;
 
-            dataJson = JsonConvert.SerializeObject(i);
+            string dataJson = JsonConvert.SerializeObject(i);
             File.WriteAllText(AppDomain.CurrentDomain.BaseDirectory + "\\settings.json", dataJson);
             player_name = MyTextBox.Text;
         }
@@ -423,11 +420,10 @@ namespace GameLauncher
 
         private void PasswordBorderInPut_TextChanged(object sender, TextChangedEventArgs e)
         {
-            string dataJson = File.ReadAllText(AppDomain.CurrentDomain.BaseDirectory + "\\settings.json");
             var i = JsonConvert.DeserializeObject<AppInformation>(File.ReadAllText(AppDomain.CurrentDomain.BaseDirectory + "\\settings.json"));
             i.ServerPassword = SettingsBorderInPutPassword.Text;
 
-            dataJson = JsonConvert.SerializeObject(i);
+            string dataJson = JsonConvert.SerializeObject(i);
             File.WriteAllText(AppDomain.CurrentDomain.BaseDirectory + "\\settings.json", dataJson);
             server_password = SettingsBorderInPutPassword.Text;
         }
@@ -450,7 +446,6 @@ namespace GameLauncher
             toastContent.Show();
 
 
-            string dataJson = File.ReadAllText(AppDomain.CurrentDomain.BaseDirectory + "\\settings.json");
             var i = JsonConvert.DeserializeObject<AppInformation>(File.ReadAllText(AppDomain.CurrentDomain.BaseDirectory + "\\settings.json"));
 
             i.UserName = player_name = "Player";
@@ -460,7 +455,7 @@ namespace GameLauncher
             MyTextBox.Text = player_name;
             SettingsBorderInPutFileGame.Text = i.GameLink;
 
-            dataJson = JsonConvert.SerializeObject(i);
+            string dataJson = JsonConvert.SerializeObject(i);
             File.WriteAllText(AppDomain.CurrentDomain.BaseDirectory + "\\settings.json", dataJson);
 
 
@@ -468,11 +463,10 @@ namespace GameLauncher
 
         private void SettingsBorderInPutFileGame_TextChanged(object sender, TextChangedEventArgs e)
         {
-            string dataJson = File.ReadAllText(AppDomain.CurrentDomain.BaseDirectory + "\\settings.json");
             var i = JsonConvert.DeserializeObject<AppInformation>(File.ReadAllText(AppDomain.CurrentDomain.BaseDirectory + "\\settings.json"));
             i.GameLink = SettingsBorderInPutFileGame.Text;
 
-            dataJson = JsonConvert.SerializeObject(i);
+            string dataJson = JsonConvert.SerializeObject(i);
             File.WriteAllText(AppDomain.CurrentDomain.BaseDirectory + "\\settings.json", dataJson);
             appPath = SettingsBorderInPutFileGame.Text;
         }
