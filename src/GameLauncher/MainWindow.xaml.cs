@@ -273,16 +273,16 @@ namespace GameLauncher
 
                         int progress = -1;
                         byte[] buffer = new byte[8192];
-                        long internet_state = 0;
+                        long bytesDownloaded = 0;
                         int bytesReceived;
                         while ((bytesReceived = await downloadStream.ReadAsync(buffer, 0, buffer.Length, token).ConfigureAwait(false)) > 0)
                         {
                             await fileStream.WriteAsync(buffer, 0, bytesReceived, token).ConfigureAwait(false);
                             double elapsedTime = (DateTime.Now - startTime).TotalSeconds;
 
-                            internet_state += bytesReceived;
+                            bytesDownloaded += bytesReceived;
 
-                            double downloadSpeed = internet_state / elapsedTime; // байты в секунду
+                            double downloadSpeed = bytesDownloaded / elapsedTime; // байты в секунду
                             currentPosition += bytesReceived;
 
                             int previousProgress = progress;
@@ -291,26 +291,26 @@ namespace GameLauncher
                             string mb1_content =  (currentPosition / 1024 / 1024) + " МБ";
                             string mb2_content = (contentLength / 1024.0 / 1024 / 1024).ToString("0.0") + " ГБ";
                             string internet_content = (downloadSpeed / 1024 / 1024).ToString("0.00") + " МБ/С";
-                            double elemental = 0.1;
+                            double taskProgressValue = 0.1;
 
                             if (progress <= 10)
-                                elemental = 0.1;
+                                taskProgressValue = 0.1;
                             else if (progress <= 20)
-                                elemental = 0.2;
+                                taskProgressValue = 0.2;
                             else if (progress <= 30)
-                                elemental = 0.3;
+                                taskProgressValue = 0.3;
                             else if (progress <= 40)
-                                elemental = 0.4;
+                                taskProgressValue = 0.4;
                             else if (progress <= 50)
-                                elemental = 0.5;
+                                taskProgressValue = 0.5;
                             else if (progress <= 60)
-                                elemental = 0.6;
+                                taskProgressValue = 0.6;
                             else if (progress <= 70)
-                                elemental = 0.7;
+                                taskProgressValue = 0.7;
                             else if (progress <= 80)
-                                elemental = 0.8;
+                                taskProgressValue = 0.8;
                             else if (progress <= 100)
-                                elemental = 0.9;
+                                taskProgressValue = 0.9;
                             
 
                             mb1.Report(mb1_content);
@@ -320,7 +320,7 @@ namespace GameLauncher
                                 status?.Report(progress);
                                 label?.Report(status_content);
                                 mb2.Report(mb2_content);
-                                taskProgress?.Report(elemental);
+                                taskProgress?.Report(taskProgressValue);
                             }
                         }
                         await downloadStream.CopyToAsync(fileStream);
