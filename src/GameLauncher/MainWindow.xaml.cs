@@ -31,17 +31,7 @@ namespace GameLauncher
 
         public MainWindow()
         {
-            SampQuery Query = new SampQuery(server_ip, server_port);
-
-            SampServerInfoData InfoData = new SampServerInfoData();
-            try
-            {
-                InfoData = Query.GetServerInfo();
-            }
-            catch (SocketException errore)
-            {
-                Console.WriteLine(errore.Message);
-            }
+            SampServerInfoData InfoData = GetServerInfo();
 
             InitializeComponent();
 
@@ -100,6 +90,19 @@ namespace GameLauncher
             Dispatcher.Invoke(() => PlayersCountText.Text = "СЕЙЧАС В ИГРЕ: " + InfoData.Players);
         }
 
+        private SampServerInfoData GetServerInfo()
+        {
+            try
+            {
+                return new SampQuery(server_ip, server_port).GetServerInfo();
+            }
+            catch (SocketException errore)
+            {
+                Console.WriteLine(errore.Message);
+                return new SampServerInfoData();
+            }
+        }
+
         private void exitbtn_Click(object sender, RoutedEventArgs e)
         {
             Application.Current.Shutdown();
@@ -151,17 +154,7 @@ namespace GameLauncher
 
 
 
-                SampQuery Query = new SampQuery(server_ip, server_port);
-
-                SampServerInfoData InfoData = new SampServerInfoData();
-                try
-                {
-                    InfoData = Query.GetServerInfo();
-                }
-                catch (SocketException errore)
-                {
-                    Console.WriteLine(errore.Message);
-                }
+                SampServerInfoData InfoData = GetServerInfo();
 
                 if (InfoData.Password.ToString().Length == 1)
                 {
