@@ -222,15 +222,6 @@ namespace GameLauncher
                         ButtonPlayText.Text = "ИГРАТЬ";
                         File.Delete(appPath + ".zip");
                     }
-                    catch (HttpRequestException errore)
-                    {
-                        Console.WriteLine(errore.Message);
-                        progress_download.Opacity = p_download_status.Opacity = p_download_status_internet.Opacity = p_download_status_mb1.Opacity = p_download_status_mb2.Opacity = 0.0;
-                        taskBarItemInfo.ProgressState = TaskbarItemProgressState.Error;
-                        var toastContent4 = new ToastContentBuilder();
-                        toastContent4.AddText("Не удалось установить игру: " + errore.Message);
-                        toastContent4.Show();
-                    }
                     catch (Exception errore)
                     {
                         Console.WriteLine(errore.Message);
